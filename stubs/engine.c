@@ -47,6 +47,18 @@ int main(int argc, char **argv) {
     Config cfg = { .enabled = 1 };
 
     for (;;) {
+        /* Windows keeps a mapped file from being deleted; here it can go, so it comes back. */
+        struct stat now_at;
+        if (stat(argv[1], &now_at) < 0 || now_at.st_ino != st.st_ino) {
+            mkdir(dir, 0777);
+            int nfd = open(argv[1], O_RDWR | O_CREAT, 0666);
+            if (nfd >= 0 && ftruncate(nfd, SIZE) == 0 && fstat(nfd, &st) == 0) {
+                munmap(m, SIZE);
+                m = mmap(NULL, SIZE, PROT_READ | PROT_WRITE, MAP_SHARED, nfd, 0);
+                cseq = (int32_t *)(m + 8), sseq = (int32_t *)(m + STATUS);
+            }
+            if (nfd >= 0) close(nfd);
+        }
         int32_t seq = __atomic_load_n(cseq, __ATOMIC_ACQUIRE);
         if (!(seq & 1)) {
             Config c;

@@ -17,10 +17,18 @@ namespace ZSound
         internal readonly MainForm form;
         private readonly NotifyIcon icon;
         private readonly EventWaitHandle show;
+        private readonly RegisteredWaitHandle waiting;
 
         public TrayApp(bool hidden)
         {
             settings = AppSettings.Load();
+            if (!settings.StartupAsked)
+            {
+                StartWithWindows.Set(MessageBox.Show("Start ZSound when you sign in to Windows?", "ZSound",
+                    MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes);
+                settings.StartupAsked = true;
+                settings.Save();
+            }
             EngineLink.Open();
             EngineLink.Write(settings.Sound);
             watch = new NoiseWatch(EngineLink.ReadStatus);
@@ -36,17 +44,10 @@ namespace ZSound
             // A second launch sets this; the window comes up on the UI thread.
             SynchronizationContext ui = SynchronizationContext.Current;
             show = new EventWaitHandle(false, EventResetMode.AutoReset, "ZSound.Show");
-            ThreadPool.RegisterWaitForSingleObject(show,
+            waiting = ThreadPool.RegisterWaitForSingleObject(show,
                 delegate { ui.Post(delegate { ShowWindow(); }, null); }, null, -1, false);
 
             if (!hidden) ShowWindow();
-            if (!settings.StartupAsked)
-            {
-                StartWithWindows.Set(MessageBox.Show("Start ZSound when you sign in to Windows?", "ZSound",
-                    MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes);
-                settings.StartupAsked = true;
-                settings.Save();
-            }
         }
 
         private void ShowWindow()
@@ -64,6 +65,7 @@ namespace ZSound
             EngineLink.Close();
             icon.Visible = false;
             icon.Dispose();
+            waiting.Unregister(null);
             show.Dispose();
             ExitThread();
         }
