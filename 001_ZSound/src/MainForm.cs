@@ -111,7 +111,7 @@ namespace ZSound
             texts.Add(Tuple.Create(new Point(x, y), get, color));
         }
 
-        private static string Db(float v) { return v.ToString("0.#", CultureInfo.InvariantCulture); }
+        private static string Db(float v) { return v.ToString("0", CultureInfo.InvariantCulture); }
 
         private void Say(string text)
         {
