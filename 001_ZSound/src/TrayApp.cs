@@ -4,7 +4,6 @@
  * which brings the window up.
  */
 using System;
-using System.Drawing;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -37,8 +36,8 @@ namespace ZSound
             var menu = new ContextMenuStrip();
             menu.Items.Add("Open", null, delegate { ShowWindow(); });
             menu.Items.Add("Exit", null, delegate { Exit(); });
+            // The window already holds the exe's own icon.
             icon = new NotifyIcon { Text = "ZSound", ContextMenuStrip = menu, Icon = form.Icon, Visible = true };
-            try { icon.Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch (ArgumentException) { }
             icon.DoubleClick += delegate { ShowWindow(); };
 
             // A second launch sets this; the window comes up on the UI thread.
