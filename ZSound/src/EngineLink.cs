@@ -1,9 +1,5 @@
 using System;
-using System.ComponentModel;
-using System.Drawing;
 using System.IO;
-using System.ServiceProcess;
-using System.Windows.Forms;
 using System.IO.MemoryMappedFiles;
 using System.Security.AccessControl;
 using System.Security.Principal;
@@ -155,8 +151,7 @@ namespace ZSound {
             foreach (string svc in new string[] {
                 "NT SERVICE\\Audiosrv", "NT SERVICE\\AudioEndpointBuilder" }) {
                 try {
-                    ace(((SecurityIdentifier)new NTAccount(svc)
-                        .Translate(typeof(SecurityIdentifier))).Value,
+                    ace(new NTAccount(svc).Translate(typeof(SecurityIdentifier)).Value,
                         FileSystemRights.Modify);
                 } catch (IdentityNotMappedException) { }
             }
