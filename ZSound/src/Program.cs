@@ -80,9 +80,8 @@ namespace ZSound
                 f.ShowInTaskbar = false;
                 f.Show();
                 Application.DoEvents();                      // let pending messages run
-                Size want = f.ClientSize;
                 // DrawToBitmap before Close.
-                using (var bmp = new Bitmap(want.Width, f.ClientSize.Height))
+                using (var bmp = new Bitmap(f.ClientSize.Width, f.ClientSize.Height))
                 {
                     f.DrawToBitmap(bmp, new Rectangle(Point.Empty, f.ClientSize));
                     using (Graphics g = Graphics.FromImage(bmp))
