@@ -1,4 +1,4 @@
-// The tray and the window as Program.Main joins them (jobs 1-6, 9-11), and the settings file.
+// The tray and the window as Program.Main joins them, and the settings file.
 using System;
 using System.IO;
 using System.Linq;

@@ -1,4 +1,4 @@
-// ZSound's --admin verbs and Setup (jobs 12-15), as processes on the stand-ins.
+// ZSound's --admin verbs and Setup, as processes on the stand-ins.
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;

@@ -1,4 +1,4 @@
-// The microphone through the window (jobs 7 and 8), on the ZSOUND_MIC stand-in.
+// The room tune and adapting to noise through the window, on the ZSOUND_MIC microphone stand-in.
 using System;
 using System.IO;
 using System.Linq;
