@@ -29,18 +29,26 @@ static int64_t ticks(void) {
 
 static float db(double x) { return x > 1e-6 ? (float)(20 * log10(x)) : -120.0f; }
 
+/* Maps the file at path in folder dir, making both when missing and the file full size. */
+static char *map(const char *path, const char *dir, struct stat *st) {
+    mkdir(dir, 0777);
+    int fd = open(path, O_RDWR | O_CREAT, 0666);
+    if (fd < 0) return MAP_FAILED;
+    char *m = fstat(fd, st) < 0 || (st->st_size < SIZE && ftruncate(fd, SIZE) < 0) ? MAP_FAILED
+              : mmap(NULL, SIZE, PROT_READ | PROT_WRITE, MAP_SHARED, fd, 0);
+    close(fd);
+    return m;
+}
+
 int main(int argc, char **argv) {
     if (argc < 2) { fprintf(stderr, "usage: engine <engine.shm>\n"); return 2; }
     char dir[4096];
     snprintf(dir, sizeof dir, "%s", argv[1]);
     char *slash = strrchr(dir, '/');
-    if (slash) { *slash = 0; mkdir(dir, 0777); }
-    int fd = open(argv[1], O_RDWR | O_CREAT, 0666);
+    if (slash) *slash = 0; else strcpy(dir, ".");
     struct stat st;
-    if (fd < 0 || fstat(fd, &st) < 0 || (st.st_size < SIZE && ftruncate(fd, SIZE) < 0)) { perror(argv[1]); return 1; }
-    char *m = mmap(NULL, SIZE, PROT_READ | PROT_WRITE, MAP_SHARED, fd, 0);
-    if (m == MAP_FAILED) { perror("mmap"); return 1; }
-    int32_t *cseq = (int32_t *)(m + 8), *sseq = (int32_t *)(m + STATUS);
+    char *m = map(argv[1], dir, &st);
+    if (m == MAP_FAILED) { perror(argv[1]); return 1; }
     const char *play = getenv("ZSOUND_PLAY");
     FILE *in = play && *play ? fopen(play, "rb") : NULL;
     static int16_t pcm[FRAMES * CHANNELS];
@@ -50,15 +58,10 @@ int main(int argc, char **argv) {
         /* Windows keeps a mapped file from being deleted; here it can go, so it comes back. */
         struct stat now_at;
         if (stat(argv[1], &now_at) < 0 || now_at.st_ino != st.st_ino) {
-            mkdir(dir, 0777);
-            int nfd = open(argv[1], O_RDWR | O_CREAT, 0666);
-            if (nfd >= 0 && ftruncate(nfd, SIZE) == 0 && fstat(nfd, &st) == 0) {
-                munmap(m, SIZE);
-                m = mmap(NULL, SIZE, PROT_READ | PROT_WRITE, MAP_SHARED, nfd, 0);
-                cseq = (int32_t *)(m + 8), sseq = (int32_t *)(m + STATUS);
-            }
-            if (nfd >= 0) close(nfd);
+            char *again = map(argv[1], dir, &st);
+            if (again != MAP_FAILED) { munmap(m, SIZE); m = again; }
         }
+        int32_t *cseq = (int32_t *)(m + 8), *sseq = (int32_t *)(m + STATUS);
         int32_t seq = __atomic_load_n(cseq, __ATOMIC_ACQUIRE);
         if (!(seq & 1)) {
             Config c;
